@@ -17,7 +17,7 @@ namespace AutonomicMgr
         /// Position within a Sunday-based week, from 0 up to just under 7 days. Example: Monday
         /// 09:30:00 gives 1.09:30:00.
         /// </summary>
-        public static TimeSpan GetOffset(DateTime time)
+        public static TimeSpan GetOffset(this DateTime time)
         {
             return new TimeSpan((int)time.DayOfWeek, time.Hour, time.Minute, time.Second, time.Millisecond);
         }
@@ -28,7 +28,7 @@ namespace AutonomicMgr
         /// 6.23:00–7.00:00 followed by a next-week copy at 7.00:00–7.01:00 becomes 6.23:00–7.01:00.
         /// Only exactly touching spans are merged.
         /// </summary>
-        internal static IEnumerable<SimpleInterval> GroupExtendedIntervals(IEnumerable<SimpleInterval> intervals)
+        internal static IEnumerable<SimpleInterval> GroupExtendedIntervals(this IEnumerable<SimpleInterval> intervals)
         {
             if (!intervals.Any()) return Enumerable.Empty<SimpleInterval>();
 
@@ -76,7 +76,7 @@ namespace AutonomicMgr
         /// Mutates the items of ahs_base in place. Each side is stretched to the first ahs_add
         /// interval that overlaps that edge.
         /// </summary>
-        internal static IEnumerable<SimpleInterval> ConnectAdjacentAhs(IEnumerable<SimpleInterval> ahs_base, IEnumerable<SimpleInterval> ahs_add)
+        internal static IEnumerable<SimpleInterval> ConnectAdjacentAhs(this IEnumerable<SimpleInterval> ahs_base, IEnumerable<SimpleInterval> ahs_add)
         {
             var extAhs = new List<SimpleInterval>();
             foreach (var baseAh in ahs_base)
@@ -103,7 +103,7 @@ namespace AutonomicMgr
         /// extra steps, so 30 minutes past the last overlap. The items of ahs_base are mutated in
         /// place.
         /// </summary>
-        internal static IEnumerable<SimpleInterval> ExpandAhsWithMargin(IEnumerable<SimpleInterval> ahs_base, IEnumerable<SimpleInterval> occasionals, int marginMinutes, bool expandToPast)
+        internal static IEnumerable<SimpleInterval> ExpandAhsWithMargin(this IEnumerable<SimpleInterval> ahs_base, IEnumerable<SimpleInterval> occasionals, int marginMinutes, bool expandToPast)
         {
             var extAhs = new List<SimpleInterval>();
             foreach (var ah in ahs_base)
@@ -153,7 +153,7 @@ namespace AutonomicMgr
         /// Expects input sorted by Start. Neighbours are merged when the gap is at most
         /// PromoteHibernateLength minutes.
         /// </summary>
-        internal static IEnumerable<SimpleInterval> JoinAhs(IEnumerable<SimpleInterval> ahs)
+        internal static IEnumerable<SimpleInterval> JoinAhs(this IEnumerable<SimpleInterval> ahs)
         {
             var unifiedAhs = new List<SimpleInterval>();
             if (ahs.Any())
@@ -187,7 +187,7 @@ namespace AutonomicMgr
         /// Keeps only intervals whose Start lies in [0, 7 days). Copies shifted into other weeks
         /// are dropped, and End may lie past 7 days.
         /// </summary>
-        internal static IEnumerable<SimpleInterval> TakeCurrentWeekAhs(IEnumerable<SimpleInterval> ahs)
+        internal static IEnumerable<SimpleInterval> TakeCurrentWeekAhs(this IEnumerable<SimpleInterval> ahs)
         {
             foreach (var ah in ahs)
             {
