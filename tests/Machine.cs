@@ -1,0 +1,112 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+
+namespace AutonomicMgr.Tests
+{
+    /// <summary>
+    /// A temporary stand-in machine for one test: its own ProgramData, LOCALAPPDATA, SystemRoot and
+    /// Mono registry store, on which the built AutonomicMgr.exe runs as a process.
+    /// </summary>
+    sealed class Machine : IDisposable
+    {
+        public readonly string Root = Path.Combine(Path.GetTempPath(), "autonomic-" + Guid.NewGuid().ToString("N"));
+        public string DataFolder => Local(Constants.MyProgramDataFolder, "ProgramData");
+        public string TempFolder => Local(Constants.MyTempFolder, "LOCALAPPDATA");
+        public string SystemRoot => Path.Combine(Root, "SystemRoot");
+
+        public Machine()
+        {
+            Directory.CreateDirectory(DataFolder);
+        }
+
+        string Local(string constant, string variable) =>
+            constant.Replace(Environment.ExpandEnvironmentVariables($"%{variable}%"), Path.Combine(Root, variable)).Replace('\\', '/');
+
+        public (int ExitCode, string Output) Run(params string[] args)
+        {
+            var startInfo = new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AutonomicMgr.exe"),
+                string.Join(" ", args.Select(a => $"\"{a}\"")))
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                WorkingDirectory = Root
+            };
+            startInfo.EnvironmentVariables["ProgramData"] = Path.Combine(Root, "ProgramData");
+            startInfo.EnvironmentVariables["LOCALAPPDATA"] = Path.Combine(Root, "LOCALAPPDATA");
+            startInfo.EnvironmentVariables["SystemRoot"] = SystemRoot;
+            startInfo.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Root, "registry");
+            startInfo.EnvironmentVariables["MONO_IOMAP"] = "all";
+            using (var p = Process.Start(startInfo))
+            {
+                string output = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                return (p.ExitCode, output);
+            }
+        }
+
+        /// <summary>
+        /// The values.xml of a key in Mono's registry store for HKLM (a folder per key, lower-cased).
+        /// </summary>
+        string RegistryFile(string key) =>
+            Path.Combine(Root, "registry", "LocalMachine", key.ToLowerInvariant().Replace('\\', '/'), "values.xml");
+
+        public void SetRegistry(string name, object value, string key = null)
+        {
+            string file = RegistryFile(key ?? Constants.AutonomicRegKey);
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            var values = File.Exists(file) ? XElement.Load(file) : new XElement("values");
+            values.Add(new XElement("value", new XAttribute("name", name), new XAttribute("type", value is int ? "int" : "string"), value));
+            values.Save(file);
+        }
+
+        public XElement RegistryValue(string name) =>
+            XElement.Load(RegistryFile(Constants.AutonomicRegKey)).Elements("value").SingleOrDefault(v => (string)v.Attribute("name") == name);
+
+        public void Dispose()
+        {
+            Directory.Delete(Root, true);
+        }
+    }
+
+    /// <summary>
+    /// Trace XML as tracerpt writes it: Event elements whose ComplexData holds (start µs, end µs,
+    /// confidence) triples covering one week from Sunday 00:00.
+    /// </summary>
+    static class TraceXml
+    {
+        public static string Stamp(DateTime time) => time.ToString("yyyy-MM-dd-HH-mm-ss");
+
+        /// <summary>
+        /// hourAndConfidence: the start hour of each interval from Sunday 00:00, then its confidence.
+        /// </summary>
+        public static XElement Event(int task, DateTime time, params int[] hourAndConfidence)
+        {
+            XNamespace ns = Constants.XmlNs;
+            const long hour = 3600000000L;
+            var data = new XElement(ns + "ComplexData");
+            for (int i = 0; i < hourAndConfidence.Length; i += 2)
+            {
+                long end = i + 2 < hourAndConfidence.Length ? hourAndConfidence[i + 2] * hour - 1 : 604799999999;
+                data.Add(new XElement(ns + "Data", hourAndConfidence[i] * hour), new XElement(ns + "Data", end), new XElement(ns + "Data", hourAndConfidence[i + 1]));
+            }
+            return new XElement(ns + "Event",
+                new XElement(ns + "System", new XElement(ns + "Task", task), new XElement(ns + "TimeCreated", new XAttribute("SystemTime", time.ToUniversalTime().ToString("o")))),
+                new XElement(ns + "EventData", new XElement(ns + "Data", new XAttribute("Name", "IntervalCount"), hourAndConfidence.Length / 2), data));
+        }
+
+        public static string Save(string folder, string name, params XElement[] events)
+        {
+            string path = Path.Combine(folder, name);
+            new XElement("Events", events).Save(path);
+            return path;
+        }
+
+        /// <summary>
+        /// A sufficient week: Mon 08-18 at 0, then 75 until Tue 08, Tue 08-18 at 25; away otherwise.
+        /// </summary>
+        public static XElement Sufficient(DateTime time) => Event(24, time, 0, 100, 32, 0, 42, 75, 56, 25, 66, 100);
+    }
+}
