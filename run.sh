@@ -1,7 +1,8 @@
 #!/bin/bash
 # The start command: ./run.sh <subcommand> [path]. Runs the built AutonomicMgr.exe on the 32-bit
 # Mono runtime, with ProgramData, LOCALAPPDATA, SystemRoot and Mono's registry store in run/
-# unless the caller set them, and makes the data folder that Windows' installer would make.
+# unless the caller set them, and makes the data folder that Windows' installer would make and
+# the stand-in Windows folder (System32 is Sysnative; winevt/Logs holds an empty System log).
 here="$(cd "$(dirname "$0")" && pwd)"
 export ProgramData="${ProgramData:-$here/run/ProgramData}"
 export LOCALAPPDATA="${LOCALAPPDATA:-$here/run/LocalAppData}"
@@ -9,6 +10,8 @@ export SystemRoot="${SystemRoot:-$here/run/Windows}"
 export MONO_REGISTRY_PATH="${MONO_REGISTRY_PATH:-$here/run/registry}"
 export MONO_IOMAP=all MONO_CONFIG=/opt/mono32/config
 data="$(sed -n 's/.*MyProgramDataFolder = .*%ProgramData%\\\(.*\)");/\1/p' "$here/src/Constants.cs" | tr '\\' /)"
-mkdir -p "$ProgramData/$data" "$LOCALAPPDATA" "$MONO_REGISTRY_PATH"
+mkdir -p "$ProgramData/$data" "$LOCALAPPDATA" "$MONO_REGISTRY_PATH" "$SystemRoot/Sysnative/winevt/Logs"
+[ -e "$SystemRoot/System32" ] || ln -s Sysnative "$SystemRoot/System32"
+[ -e "$SystemRoot/Sysnative/winevt/Logs/System.evtx" ] || echo "<Events/>" > "$SystemRoot/Sysnative/winevt/Logs/System.evtx"
 [ -f "$here/bin/Debug/net48/AutonomicMgr.exe" ] || dotnet build "$here/AutonomicMgr.csproj" -v q >&2
 exec /opt/mono32/usr/bin/mono-sgen "$here/bin/Debug/net48/AutonomicMgr.exe" "$@"

@@ -16,10 +16,16 @@ namespace AutonomicMgr.Tests
         public string DataFolder => Local(Constants.MyProgramDataFolder, "ProgramData");
         public string TempFolder => Local(Constants.MyTempFolder, "LOCALAPPDATA");
         public string SystemRoot => Path.Combine(Root, "SystemRoot");
+        public string LogsFolder => Path.Combine(SystemRoot, "Sysnative", "winevt", "Logs");
 
+        /// <summary>
+        /// Makes the data folder, and the stand-in Windows folder whose System32 is Sysnative.
+        /// </summary>
         public Machine()
         {
             Directory.CreateDirectory(DataFolder);
+            Directory.CreateDirectory(LogsFolder);
+            Process.Start("ln", $"-s Sysnative \"{SystemRoot}/System32\"").WaitForExit();
         }
 
         string Local(string constant, string variable) =>
@@ -95,6 +101,19 @@ namespace AutonomicMgr.Tests
             return new XElement(ns + "Event",
                 new XElement(ns + "System", new XElement(ns + "Task", task), new XElement(ns + "TimeCreated", new XAttribute("SystemTime", time.ToUniversalTime().ToString("o")))),
                 new XElement(ns + "EventData", new XElement(ns + "Data", new XAttribute("Name", "IntervalCount"), hourAndConfidence.Length / 2), data));
+        }
+
+        /// <summary>
+        /// An event as `wevtutil qe /f:xml` prints it; nameAndValue: EventData's Data names and values.
+        /// </summary>
+        public static XElement LogEvent(string provider, int id, DateTime utcTime, params string[] nameAndValue)
+        {
+            XNamespace ns = Constants.XmlNs;
+            return new XElement(ns + "Event",
+                new XElement(ns + "System", new XElement(ns + "Provider", new XAttribute("Name", provider)), new XElement(ns + "EventID", id),
+                    new XElement(ns + "TimeCreated", new XAttribute("SystemTime", utcTime.ToString("o")))),
+                new XElement(ns + "EventData", Enumerable.Range(0, nameAndValue.Length / 2).Select(i =>
+                    new XElement(ns + "Data", new XAttribute("Name", nameAndValue[2 * i]), nameAndValue[2 * i + 1]))));
         }
 
         public static string Save(string folder, string name, params XElement[] events)
