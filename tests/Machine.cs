@@ -19,13 +19,16 @@ namespace AutonomicMgr.Tests
         public string LogsFolder => Path.Combine(SystemRoot, "Sysnative", "winevt", "Logs");
 
         /// <summary>
-        /// Makes the data folder, and the stand-in Windows folder whose System32 is Sysnative.
+        /// Makes the data folder, and the stand-in Windows folder whose System32 is Sysnative, with
+        /// the tools of stubs/windows (no SleepStudy: a test makes it).
         /// </summary>
         public Machine()
         {
             Directory.CreateDirectory(DataFolder);
             Directory.CreateDirectory(LogsFolder);
+            string stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/windows"));
             Process.Start("ln", $"-s Sysnative \"{SystemRoot}/System32\"").WaitForExit();
+            Process.Start("ln", $"-s \"{stubs}/tracerpt.exe\" \"{stubs}/wpr.exe\" \"{SystemRoot}/Sysnative\"").WaitForExit();
         }
 
         string Local(string constant, string variable) =>
@@ -114,6 +117,16 @@ namespace AutonomicMgr.Tests
                     new XElement(ns + "TimeCreated", new XAttribute("SystemTime", utcTime.ToString("o")))),
                 new XElement(ns + "EventData", Enumerable.Range(0, nameAndValue.Length / 2).Select(i =>
                     new XElement(ns + "Data", new XAttribute("Name", nameAndValue[2 * i]), nameAndValue[2 * i + 1]))));
+        }
+
+        /// <summary>
+        /// A stand-in ETL trace: the events with no root element.
+        /// </summary>
+        public static string SaveEtl(string folder, DateTime time, params XElement[] events)
+        {
+            string path = Path.Combine(folder, $"user-not-present-trace-{Stamp(time)}.etl");
+            File.WriteAllText(path, string.Concat(events.Select(e => e.ToString())));
+            return path;
         }
 
         public static string Save(string folder, string name, params XElement[] events)
