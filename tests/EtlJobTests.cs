@@ -49,8 +49,14 @@ namespace AutonomicMgr.Tests
                 // A date already extracted is skipped: its AwayIntervals file stays as it is.
                 TraceXml.SaveEtl(sleepStudy, day3, TraceXml.Event(24, day3, 0, 50));
                 TraceXml.Save(m.DataFolder, $"AwayIntervals-{TraceXml.Stamp(day3)}.xml", TraceXml.Sufficient(day3));
+                // A trace older than the 90 days is left out.
+                var old = DateTime.Today.AddDays(-91);
+                TraceXml.SaveEtl(sleepStudy, old, TraceXml.Sufficient(old));
 
-                Assert.Equal(0, m.Run("dailyAnalysis").ExitCode);
+                var result = m.Run("dailyAnalysis");
+
+                Assert.Equal(0, result.ExitCode);
+                Assert.DoesNotContain(TraceXml.Stamp(old), result.Output);
 
                 Assert.Equal(new[] { $"AwayIntervals-{TraceXml.Stamp(day1.AddHours(5))}.xml", $"AwayIntervals-{TraceXml.Stamp(day3)}.xml" }, Names(m.DataFolder, "AwayIntervals-*"));
                 Assert.Equal(TraceXml.Sufficient(day1.AddHours(5)).ToString(), XElement.Load(Path.Combine(m.DataFolder, $"AwayIntervals-{TraceXml.Stamp(day1.AddHours(5))}.xml")).Elements().Single().ToString());

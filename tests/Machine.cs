@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
+using System.Xml;
 using System.Xml.Linq;
 
 namespace AutonomicMgr.Tests
@@ -74,6 +76,22 @@ namespace AutonomicMgr.Tests
         public XElement RegistryValue(string name) =>
             XElement.Load(RegistryFile(Constants.AutonomicRegKey)).Elements("value").SingleOrDefault(v => (string)v.Attribute("name") == name);
 
+        public void SaveAutoWakes(params AutoWake[] wakes)
+        {
+            using (var writer = XmlWriter.Create(Path.Combine(DataFolder, Constants.AutoWakesXml)))
+            {
+                new DataContractSerializer(typeof(AutoWake[])).WriteObject(writer, wakes);
+            }
+        }
+
+        public AutoWake[] ReadAutoWakes()
+        {
+            using (var reader = XmlReader.Create(Path.Combine(DataFolder, Constants.AutoWakesXml)))
+            {
+                return (AutoWake[])new DataContractSerializer(typeof(AutoWake[])).ReadObject(reader);
+            }
+        }
+
         public void Dispose()
         {
             Directory.Delete(Root, true);
@@ -93,17 +111,20 @@ namespace AutonomicMgr.Tests
         /// </summary>
         public static XElement Event(int task, DateTime time, params int[] hourAndConfidence)
         {
-            XNamespace ns = Constants.XmlNs;
             const long hour = 3600000000L;
-            var data = new XElement(ns + "ComplexData");
-            for (int i = 0; i < hourAndConfidence.Length; i += 2)
-            {
-                long end = i + 2 < hourAndConfidence.Length ? hourAndConfidence[i + 2] * hour - 1 : 604799999999;
-                data.Add(new XElement(ns + "Data", hourAndConfidence[i] * hour), new XElement(ns + "Data", end), new XElement(ns + "Data", hourAndConfidence[i + 1]));
-            }
+            return RawEvent(task, time, Enumerable.Range(0, hourAndConfidence.Length / 2).SelectMany(i => new[] {
+                hourAndConfidence[2 * i] * hour,
+                2 * i + 2 < hourAndConfidence.Length ? hourAndConfidence[2 * i + 2] * hour - 1 : 604799999999,
+                hourAndConfidence[2 * i + 1] }).ToArray());
+        }
+
+        public static XElement RawEvent(int task, DateTime time, params long[] triples)
+        {
+            XNamespace ns = Constants.XmlNs;
             return new XElement(ns + "Event",
                 new XElement(ns + "System", new XElement(ns + "Task", task), new XElement(ns + "TimeCreated", new XAttribute("SystemTime", time.ToUniversalTime().ToString("o")))),
-                new XElement(ns + "EventData", new XElement(ns + "Data", new XAttribute("Name", "IntervalCount"), hourAndConfidence.Length / 2), data));
+                new XElement(ns + "EventData", new XElement(ns + "Data", new XAttribute("Name", "IntervalCount"), triples.Length / 3),
+                    new XElement(ns + "ComplexData", triples.Select(v => new XElement(ns + "Data", v)))));
         }
 
         /// <summary>
