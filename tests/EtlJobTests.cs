@@ -48,7 +48,7 @@ namespace AutonomicMgr.Tests
                 TraceXml.SaveEtl(sleepStudy, day2, TraceXml.Event(24, day2, 0, 100));
                 // A date already extracted is skipped: its AwayIntervals file stays as it is.
                 TraceXml.SaveEtl(sleepStudy, day3, TraceXml.Event(24, day3, 0, 50));
-                TraceXml.Save(m.DataFolder, $"AwayIntervals-{TraceXml.Stamp(day3)}.xml", TraceXml.Sufficient(day3));
+                m.SaveAwayIntervals(day3, TraceXml.Sufficient(day3));
                 // A trace older than the 90 days is left out.
                 var old = DateTime.Today.AddDays(-91);
                 TraceXml.SaveEtl(sleepStudy, old, TraceXml.Sufficient(old));

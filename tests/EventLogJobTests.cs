@@ -58,7 +58,7 @@ namespace AutonomicMgr.Tests
                 foreach (var (days, confidence) in new[] { (-2, 100), (3, 50) })
                 {
                     var time = wake.AddDays(days).ToLocalTime();
-                    TraceXml.Save(m.DataFolder, $"AwayIntervals-{TraceXml.Stamp(time)}.xml", TraceXml.Event(24, time, 0, confidence));
+                    m.SaveAwayIntervals(time, TraceXml.Event(24, time, 0, confidence));
                 }
                 var local = wake + TimeZoneInfo.Local.GetUtcOffset(DateTime.UtcNow);
                 var slot = local.AddMinutes(-(local.Minute % 15));

@@ -52,8 +52,8 @@ namespace AutonomicMgr.Tests
         {
             using (var m = new Machine())
             {
-                TraceXml.Save(m.DataFolder, $"AwayIntervals-{TraceXml.Stamp(DateTime.Now.AddDays(-2))}.xml", TraceXml.Event(24, DateTime.Now.AddDays(-2), 0, 50));
-                TraceXml.Save(m.DataFolder, $"AwayIntervals-{TraceXml.Stamp(DateTime.Now.AddDays(-1))}.xml", TraceXml.Sufficient(DateTime.Now.AddDays(-1)));
+                m.SaveAwayIntervals(DateTime.Now.AddDays(-2), TraceXml.Event(24, DateTime.Now.AddDays(-2), 0, 50));
+                m.SaveAwayIntervals(DateTime.Now.AddDays(-1), TraceXml.Sufficient(DateTime.Now.AddDays(-1)));
 
                 var result = m.Run("printIntervals");
 
@@ -106,7 +106,7 @@ namespace AutonomicMgr.Tests
             using (var m = new Machine())
             {
                 m.SetRegistry("UsesExistingXml", 1);
-                TraceXml.Save(m.DataFolder, $"AwayIntervals-{TraceXml.Stamp(DateTime.Now.AddDays(-1))}.xml", TraceXml.Sufficient(DateTime.Now.AddDays(-1)));
+                m.SaveAwayIntervals(DateTime.Now.AddDays(-1), TraceXml.Sufficient(DateTime.Now.AddDays(-1)));
 
                 var result = m.Run("dailyAnalysis");
 

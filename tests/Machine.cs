@@ -76,6 +76,12 @@ namespace AutonomicMgr.Tests
         public XElement RegistryValue(string name) =>
             XElement.Load(RegistryFile(Constants.AutonomicRegKey)).Elements("value").SingleOrDefault(v => (string)v.Attribute("name") == name);
 
+        /// <summary>
+        /// An AwayIntervals file in the data folder, stamped with time, holding the presence event.
+        /// </summary>
+        public void SaveAwayIntervals(DateTime time, XElement presenceEvent) =>
+            TraceXml.Save(DataFolder, $"AwayIntervals-{TraceXml.Stamp(time)}.xml", presenceEvent);
+
         public void SaveAutoWakes(params AutoWake[] wakes)
         {
             using (var writer = XmlWriter.Create(Path.Combine(DataFolder, Constants.AutoWakesXml)))

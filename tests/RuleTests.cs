@@ -147,7 +147,7 @@ namespace AutonomicMgr.Tests
                 foreach (var (days, confidence) in new[] { (-2, 100), (3, 50) })
                 {
                     var time = judged.AddDays(days).LocalDateTime;
-                    TraceXml.Save(m.DataFolder, $"AwayIntervals-{TraceXml.Stamp(time)}.xml", TraceXml.Event(24, time, 0, confidence));
+                    m.SaveAwayIntervals(time, TraceXml.Event(24, time, 0, confidence));
                 }
                 m.SaveAutoWakes(
                     new AutoWake { EventTime = judged.AddDays(-88), HasConfirmed = true },
@@ -172,8 +172,8 @@ namespace AutonomicMgr.Tests
             {
                 m.SetRegistry("UsesExistingXml", 1);
                 DateTime old = DateTime.Now.AddDays(-91), stale = DateTime.Now.AddDays(-40);
-                TraceXml.Save(m.DataFolder, $"AwayIntervals-{TraceXml.Stamp(old)}.xml", TraceXml.Sufficient(old));
-                TraceXml.Save(m.DataFolder, $"AwayIntervals-{TraceXml.Stamp(stale)}.xml", TraceXml.Sufficient(stale));
+                m.SaveAwayIntervals(old, TraceXml.Sufficient(old));
+                m.SaveAwayIntervals(stale, TraceXml.Sufficient(stale));
 
                 Assert.Equal(0, m.Run("dailyAnalysis").ExitCode);
 
