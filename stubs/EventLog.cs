@@ -68,7 +68,7 @@ namespace System.Diagnostics.Eventing.Reader
         {
             get
             {
-                var systemTime = (string)evt.Element("System").Element("TimeCreated")?.Attribute("SystemTime");
+                var systemTime = (string)evt.Element("System")?.Element("TimeCreated")?.Attribute("SystemTime");
                 return systemTime == null ? (DateTime?)null : DateTime.Parse(systemTime, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal).ToLocalTime();
             }
         }
@@ -108,11 +108,11 @@ namespace System.Diagnostics.Eventing.Reader
             var data = Regex.Match(eventQuery.Query, @"EventData\[Data\[@Name='([^']*)'\] = '([^']*)'\]");
 
             events = (from e in XElement.Load(file).Elements().Select(StripNamespace)
-                      let system = e.Element("System")
-                      let time = DateTime.Parse((string)system?.Element("TimeCreated")?.Attribute("SystemTime") ?? "0001-01-01", CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal)
-                      where (string)system?.Element("Provider")?.Attribute("Name") == provider && earliest <= time && time <= latest
+                      let record = new EventLogRecord(e)
+                      let time = record.TimeCreated?.ToUniversalTime()
+                      where (string)e.Element("System")?.Element("Provider")?.Attribute("Name") == provider && earliest <= time && time <= latest
                       where !data.Success || (e.Element("EventData")?.Elements("Data").Any(d => (string)d.Attribute("Name") == data.Groups[1].Value && d.Value == data.Groups[2].Value) ?? false)
-                      select new EventLogRecord(e)).ToList();
+                      select record).ToList();
         }
 
         private static DateTime QueryTime(string query, string comparison)
