@@ -162,7 +162,7 @@ namespace AutonomicMgr
             // File names hold zero-padded timestamps, so an ordinal string comparison also orders
             // them by time.
             foreach (var f in d.EnumerateFiles(Constants.AwayIntervalsXmlSearchPattern)
-                .Where(f => string.Compare(f.Name, string.Format("AwayIntervals-{0}.xml", fromDate.ToString("yyyy-MM-dd-HH-mm-ss"))) > 0)
+                .Where(f => string.Compare(f.Name, string.Format("AwayIntervals-{0}.xml", fromDate.ToString("yyyy-MM-dd-HH-mm-ss", CultureInfo.InvariantCulture))) > 0)
                 .OrderBy(f => f.Name)) {
                 // Files that cannot be loaded are skipped, so their time spans simply have no
                 // analyzer.

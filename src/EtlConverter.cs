@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -92,7 +93,7 @@ namespace AutonomicMgr
                 // Names carry sortable timestamps, so the string comparison keeps only files newer
                 // than validDays.
                 etlEvents = etlDir.EnumerateFiles(Constants.UserTraceSearchPattern + ".etl")
-                    .Where(f => string.Compare(f.Name, string.Format(@"user-not-present-trace-{0}.etl", DateTime.Now.AddDays(-1 * validDays).ToString("yyyy-MM-dd-HH-mm-ss"))) >= 0)
+                    .Where(f => string.Compare(f.Name, string.Format(@"user-not-present-trace-{0}.etl", DateTime.Now.AddDays(-1 * validDays).ToString("yyyy-MM-dd-HH-mm-ss", CultureInfo.InvariantCulture))) >= 0)
                     .OrderBy(f => f.Name)
                     .ToList();
             }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using EventLogger.Net;
 
@@ -206,7 +207,7 @@ namespace AutonomicMgr
                 // written. The new file's timestamp is "now", so it is never older than the
                 // cutoff.
                 CleanupMyEtl(Constants.DataRetentionDays);
-                var myEtlBaseName = $"user-not-present-trace-{DateTime.Now:yyyy-MM-dd-HH-mm-ss}.etl";
+                var myEtlBaseName = $"user-not-present-trace-{DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss", CultureInfo.InvariantCulture)}.etl";
                 if (EtlGenerator.Generate(Constants.EtlFolder + "\\" + myEtlBaseName))
                 {
                     Logging.Write(EtwLogger.Level.Informational, $"Generated {myEtlBaseName}.");
@@ -271,7 +272,7 @@ namespace AutonomicMgr
                 targetFolder.EnumerateFiles(Constants.AwayIntervalsXmlSearchPattern).Where(
                     f => string.Compare(
                         f.Name,
-                        string.Format("AwayIntervals-{0}.xml", DateTime.Now.AddDays(-1 * retentionDays).ToString("yyyy-MM-dd-HH-mm-ss"))
+                        string.Format("AwayIntervals-{0}.xml", DateTime.Now.AddDays(-1 * retentionDays).ToString("yyyy-MM-dd-HH-mm-ss", CultureInfo.InvariantCulture))
                     ) < 0)
                 );
         }
@@ -286,7 +287,7 @@ namespace AutonomicMgr
             var tgt = targetFolder.EnumerateFiles(Constants.AwayIntervalsXmlSearchPattern).Any(
                     f => string.Compare(
                         f.Name,
-                        string.Format("AwayIntervals-{0}.xml", DateTime.Now.AddDays(-1 * daysAgo).ToString("yyyy-MM-dd-HH-mm-ss"))
+                        string.Format("AwayIntervals-{0}.xml", DateTime.Now.AddDays(-1 * daysAgo).ToString("yyyy-MM-dd-HH-mm-ss", CultureInfo.InvariantCulture))
                     ) >= 0);
             return tgt;
         }
@@ -299,7 +300,7 @@ namespace AutonomicMgr
                 targetFolder.EnumerateFiles(Constants.UserTraceSearchPattern).Where(
                     f => string.Compare(
                         f.Name,
-                        string.Format("user-not-present-trace-{0}.etl", DateTime.Now.AddDays(-1 * retentionDays).ToString("yyyy-MM-dd-HH-mm-ss"))
+                        string.Format("user-not-present-trace-{0}.etl", DateTime.Now.AddDays(-1 * retentionDays).ToString("yyyy-MM-dd-HH-mm-ss", CultureInfo.InvariantCulture))
                     ) < 0)
                 );
         }

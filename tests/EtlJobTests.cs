@@ -34,10 +34,12 @@ namespace AutonomicMgr.Tests
             }
         }
 
-        [Fact]
-        public void DailyAnalysisFromSleepStudyTraces()
+        [Theory]
+        [InlineData(null)]
+        [InlineData("th_TH.UTF-8")]
+        public void DailyAnalysisFromSleepStudyTraces(string language)
         {
-            using (var m = new Machine())
+            using (var m = new Machine(language))
             {
                 Assert.Equal((int)ExitCode.GeneralError, m.Run("dailyAnalysis").ExitCode);
 

@@ -19,13 +19,16 @@ namespace AutonomicMgr.Tests
         public string TempFolder => Local(Constants.MyTempFolder, "LOCALAPPDATA");
         public string SystemRoot => Path.Combine(Root, "SystemRoot");
         public string LogsFolder => Path.Combine(SystemRoot, "Sysnative", "winevt", "Logs");
+        readonly string language;
 
         /// <summary>
         /// Makes the data folder, and the stand-in Windows folder whose System32 is Sysnative, with
-        /// the tools of stubs/windows (no SleepStudy: a test makes it).
+        /// the tools of stubs/windows (no SleepStudy: a test makes it). language: the program's
+        /// locale (LC_ALL), such as th_TH.UTF-8, whose calendar is not Gregorian.
         /// </summary>
-        public Machine()
+        public Machine(string language = null)
         {
+            this.language = language;
             Directory.CreateDirectory(DataFolder);
             Directory.CreateDirectory(LogsFolder);
             string stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/windows"));
@@ -50,6 +53,7 @@ namespace AutonomicMgr.Tests
             startInfo.EnvironmentVariables["SystemRoot"] = SystemRoot;
             startInfo.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Root, "registry");
             startInfo.EnvironmentVariables["MONO_IOMAP"] = "all";
+            if (language != null) startInfo.EnvironmentVariables["LC_ALL"] = language;
             using (var p = Process.Start(startInfo))
             {
                 string output = p.StandardOutput.ReadToEnd();

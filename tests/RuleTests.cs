@@ -137,10 +137,12 @@ namespace AutonomicMgr.Tests
             }
         }
 
-        [Fact]
-        public void StoredWakesAreKeptJudgedAgainOrDropped()
+        [Theory]
+        [InlineData(null)]
+        [InlineData("th_TH.UTF-8")]
+        public void StoredWakesAreKeptJudgedAgainOrDropped(string language)
         {
-            using (var m = new Machine())
+            using (var m = new Machine(language))
             {
                 m.SetRegistry("UsesExistingXml", 1);
                 var judged = new DateTimeOffset(DateTime.UtcNow.Date.AddDays(-12).AddHours(12), TimeSpan.Zero);
