@@ -353,14 +353,14 @@ namespace AutonomicMgr
             foreach (AwayInterval ai in awayIntervals)
             {
                 TimeSpan sectionStart = ai.Start;
-                // Only whole 15-minute slots are produced. A remainder shorter than 15 minutes at
-                // the end of an interval gets no slot.
-                for (TimeSpan i = ai.Start + TimeSpan.FromMinutes(15); i <= ai.End; i += TimeSpan.FromMinutes(15))
+                // A remainder shorter than 15 minutes at the end of an interval gets a shorter
+                // slot of its own, so the slots cover the whole week.
+                for (TimeSpan i = ai.Start + TimeSpan.FromMinutes(15); sectionStart < ai.End; i += TimeSpan.FromMinutes(15))
                 {
                     AwayInterval griddedAi = new AwayInterval
                     {
                         Start = sectionStart,
-                        End = i,
+                        End = i < ai.End ? i : ai.End,
                         Confidence = ai.Confidence
                     };
                     griddedIntervals.Add(griddedAi);

@@ -113,6 +113,19 @@ namespace AutonomicMgr.Tests
                 }
             }
         }
+
+        [Fact]
+        public void SlotsCoverIntervalsThatAreNotWholeQuarterHours()
+        {
+            using (var m = new Machine())
+            {
+                string trace = TraceXml.Save(m.Root, "trace.xml", TraceXml.RawEvent(24, DateTime.Now, 0, 599999999, 50, 600000000, 604799999999, 0));
+                var sunday = DateTime.UtcNow.Date.AddDays(-7 - (int)DateTime.UtcNow.Date.DayOfWeek);
+                m.SaveAutoWakes(new AutoWake { EventTime = new DateTimeOffset(sunday.AddMinutes(20), TimeSpan.Zero), AffectsPresence = true, HasConfirmed = true });
+
+                Assert.EndsWith("Sun 00:00-Sun 00:10: 50\nSun 00:10-Sun 00:25: 25\nSun 00:25-Sun 00:00: 0\n", m.Run("-w", "printIntervals", trace).Output);
+            }
+        }
     }
 
     public class AutoWakeTests
