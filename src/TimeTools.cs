@@ -164,7 +164,7 @@ namespace AutonomicMgr
                 {
                     if (y + TimeSpan.FromMinutes(Constants.PromoteHibernateLength) >= ahs.ElementAt(i).Start)
                     {
-                        y = ahs.ElementAt(i).End;
+                        y = ahs.ElementAt(i).End > y ? ahs.ElementAt(i).End : y;
                     }
                     else
                     {

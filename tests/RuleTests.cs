@@ -39,6 +39,7 @@ namespace AutonomicMgr.Tests
         public void GapsOfUpToAnHourAreJoined()
         {
             Assert.Equal("0..3 4.25..5", Text(Hours(0, 1, 2, 3, 4.25, 5).JoinAhs()));
+            Assert.Equal("0..3", Text(Hours(0, 3, 1, 2).JoinAhs()));
         }
 
         [Fact]
