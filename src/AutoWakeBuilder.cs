@@ -116,11 +116,13 @@ namespace AutonomicMgr
             if (eventRecord == null) return null;
             var record = eventRecord as EventLogRecord;
             if (record == null) return null;
-            var selector = new EventLogPropertySelector(new[] { $"Event/EventData/Data[@Name='{dataName}']" });
-            var evtdataValue = record.GetPropertyValues(selector).FirstOrDefault();
-            if (evtdataValue is int value)
+            using (var selector = new EventLogPropertySelector(new[] { $"Event/EventData/Data[@Name='{dataName}']" }))
             {
-                return value;
+                var evtdataValue = record.GetPropertyValues(selector).FirstOrDefault();
+                if (evtdataValue is int value)
+                {
+                    return value;
+                }
             }
 
             return null;

@@ -64,21 +64,23 @@ namespace AutonomicMgr
                 throw new Exception("Could not access the target directory.\n" + e.Message);
             }
             var outputPath = string.Format(@"{0}\{1}.xml", parentDir.FullName, Path.GetFileNameWithoutExtension(this.targetEtl.Name));
-            var p = Process.Start(new ProcessStartInfo
+            using (var p = Process.Start(new ProcessStartInfo
             {
                 FileName = tracerptPath,
                 Arguments = string.Format(@"""{0}"" -o ""{1}"" -y", targetEtl.FullName.Replace("Sysnative", "System32"), outputPath.Replace("Sysnative", "System32")),
                 WindowStyle = ProcessWindowStyle.Hidden,
                 UseShellExecute = false
-            });
-            if (p == null)
+            }))
             {
-                throw new Exception("Could not launch tracerpt.");
-            }
-            p.WaitForExit();
-            if (p.ExitCode != 0)
-            {
-                throw new Exception(string.Format("tracerpt returned an error: {0}", p.ExitCode));
+                if (p == null)
+                {
+                    throw new Exception("Could not launch tracerpt.");
+                }
+                p.WaitForExit();
+                if (p.ExitCode != 0)
+                {
+                    throw new Exception(string.Format("tracerpt returned an error: {0}", p.ExitCode));
+                }
             }
 
             return outputPath;

@@ -116,7 +116,7 @@ namespace AutonomicMgr
         public void ApplyAdjustmentByAutoWake()
         {
             IEnumerable<DateTimeOffset> affectedAutoWakes = (from a in AutoWakeXml.ReadFromXml()
-                                                             where a.AffectsPresence && DateTime.Today.AddDays(-1 * Constants.PresenceInfoLifetime) < a.EventTime.UtcDateTime
+                                                             where a.AffectsPresence && DateTime.Today.AddDays(-1 * Constants.PresenceInfoLifetime) < a.EventTime.LocalDateTime
                                                              select a.EventTime);
             if (!affectedAutoWakes.Any())
             {

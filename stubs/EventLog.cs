@@ -34,7 +34,7 @@ namespace System.Diagnostics.Eventing.Reader
         internal string Query { get; }
     }
 
-    public class EventLogPropertySelector
+    public class EventLogPropertySelector : IDisposable
     {
         public EventLogPropertySelector(IEnumerable<string> propertyQueries)
         {
@@ -42,6 +42,11 @@ namespace System.Diagnostics.Eventing.Reader
         }
 
         internal List<string> PropertyQueries { get; }
+
+        // Holds no native handle here, so there is nothing to release.
+        public void Dispose()
+        {
+        }
     }
 
     public abstract class EventRecord
