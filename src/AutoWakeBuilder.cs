@@ -57,8 +57,8 @@ namespace AutonomicMgr
                     TimeSpan offset = timeZoneChangeDates.Last(d => d.UtcDateTime < evtTimeUtc).Offset;
                     // Local wall-clock time is UTC plus the offset in effect, stored with that
                     // offset.
-                    var localTernTime = DateTime.SpecifyKind(evtTimeUtc + offset, DateTimeKind.Unspecified);
-                    yield return new DateTimeOffset(localTernTime, offset);
+                    var localTime = DateTime.SpecifyKind(evtTimeUtc + offset, DateTimeKind.Unspecified);
+                    yield return new DateTimeOffset(localTime, offset);
                 }
             }
         }
@@ -94,8 +94,8 @@ namespace AutonomicMgr
                     if (timeZoneChangeEvt.TimeCreated.HasValue)
                     {
                         var offsetNewBias = TimeSpan.FromMinutes(-1 * newBias.Value);
-                        DateTime localTernTime = DateTime.SpecifyKind(timeZoneChangeEvt.TimeCreated.Value.ToUniversalTime() + offsetNewBias, DateTimeKind.Unspecified);
-                        timeZoneChangeDates.Add(new DateTimeOffset(localTernTime, offsetNewBias));
+                        DateTime localTime = DateTime.SpecifyKind(timeZoneChangeEvt.TimeCreated.Value.ToUniversalTime() + offsetNewBias, DateTimeKind.Unspecified);
+                        timeZoneChangeDates.Add(new DateTimeOffset(localTime, offsetNewBias));
                     }
                 }
             }

@@ -234,7 +234,7 @@ namespace AutonomicMgr
             {
                 int confidenceToShow = thresholds[ti];
                 TimeSpan step = TimeSpan.FromSeconds(900);
-                TimeSpan harfStep = TimeSpan.FromSeconds(450);
+                TimeSpan halfStep = TimeSpan.FromSeconds(450);
                 DateTime targetDt = TimeTools.ASunday;
 
                 Console.WriteLine($"  Predicted user presence " +
@@ -250,19 +250,19 @@ namespace AutonomicMgr
                     string line = $"  {targetDt.ToString("ddd", CultureInfo.InvariantCulture)}: ";
                     // The half-step offset is measured from the start of the week, so its Days
                     // part tells when the day's row is full.
-                    while (harfStep.Days == day)
+                    while (halfStep.Days == day)
                     {
                         bool presence = false;
                         foreach (AwayInterval ai in filteredIntervals)
                         {
-                            if (harfStep >= ai.Start && harfStep < ai.End)
+                            if (halfStep >= ai.Start && halfStep < ai.End)
                             {
                                 presence = true;
                                 break;
                             }
                         }
                         line += presence ? "*" : "-";
-                        harfStep += step;
+                        halfStep += step;
                     }
                     Console.WriteLine(line);
                     targetDt = targetDt.AddDays(1);
