@@ -284,12 +284,11 @@ namespace AutonomicMgr
         private static bool HasRecentAwayIntervalsXml(int daysAgo)
         {
             var targetFolder = new System.IO.DirectoryInfo(Constants.MyProgramDataFolder);
-            var tgt = targetFolder.EnumerateFiles(Constants.AwayIntervalsXmlSearchPattern).Any(
+            return targetFolder.EnumerateFiles(Constants.AwayIntervalsXmlSearchPattern).Any(
                     f => string.Compare(
                         f.Name,
                         string.Format("AwayIntervals-{0}.xml", DateTime.Now.AddDays(-1 * daysAgo).ToString("yyyy-MM-dd-HH-mm-ss", CultureInfo.InvariantCulture))
                     ) >= 0);
-            return tgt;
         }
 
         private static void CleanupMyEtl(int retentionDays)

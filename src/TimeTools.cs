@@ -33,8 +33,7 @@ namespace AutonomicMgr
             if (!intervals.Any()) return Enumerable.Empty<SimpleInterval>();
 
             var extIntervals = new List<SimpleInterval>();
-            var offset = new TimeSpan(0);
-            offset = offset - TimeSpan.FromDays(7);
+            var offset = -TimeSpan.FromDays(7);
             for (int i = 0; i < 3; i++) // Add three weeks
             {
                 foreach (var interval in intervals)
